@@ -628,7 +628,7 @@ internal class Program
     /// </summary>
     private static bool SindOrdnerGueltig(string roh)
     {
-        foreach (string o in roh.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (string o in roh.Split(';').Select(x => x.Trim()).Where(x => x.Length > 0))
             if (o == "." || o == ".." || o.Contains('/') || o.Contains('\\') || o.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) return false;
         return true;
     }

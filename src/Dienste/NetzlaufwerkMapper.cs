@@ -234,7 +234,7 @@ namespace ZalneTor.Dienste
             using var request = HttpHelfer.ErzeugeNetzlaufwerkRequest(_cfg);
             using var resp = await client.SendAsync(request);
             if (resp.StatusCode == HttpStatusCode.NotFound)
-                throw new HttpRequestException("Not found", null, HttpStatusCode.NotFound);
+                throw new HttpRequestException("Not found");
             resp.EnsureSuccessStatusCode();
 
             var body = await resp.Content.ReadAsStringAsync();
@@ -645,7 +645,7 @@ namespace ZalneTor.Dienste
 
         private static string HoleMachineGuid()
         {
-            using var sub = Registry.CurrentUser.OpenSubKey(@"Software\BRIVORIO\PfiffiX");
+            using var sub = Registry.CurrentUser.OpenSubKey(@"Software\DRANEBEX-SOFTWARE\PfiffiX");
             string? simplyPrintGuid = sub?.GetValue("MachineGuid") as string;
             if (!string.IsNullOrWhiteSpace(simplyPrintGuid)) return simplyPrintGuid;
 

@@ -82,12 +82,12 @@ namespace ZalneTor.Dienste
                 ZalneTor.Systeminfo.SysteminfoCsvAnreicherung.Aktualisiere(
                     systeminfoCsv,
                     machineGuid: ReadMachineGuidFromHKCUorHKLM(),
-                    customerId: ReadCustomerIdFromRegistry(_cfg) ?? "",
+                    kundenId: ReadCustomerIdFromRegistry(_cfg) ?? "",
                     rustDeskId: ReadRustDeskIdFromRegistry(_cfg),
-                    zalneTorVersion: ErmittleZalneTorVersion(),
+                    updaterVersion: ErmittleZalneTorVersion(),
                     releaseId: ReadReleaseIdFromRegistry(_cfg),
-                    profil: RegistrierungsHelfer.LesePcProfil(_cfg),
-                    Log: _log.Log);
+                    pcProfil: RegistrierungsHelfer.LesePcProfil(_cfg),
+                    protokoll: _log.Log);
             }
             catch (Exception ex)
             {

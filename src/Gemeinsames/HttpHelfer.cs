@@ -44,7 +44,7 @@ namespace ZalneTor.Gemeinsames
         {
             var handler = new HttpClientHandler
             {
-                AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate | DecompressionMethods.Brotli
+                AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate
             };
             var http = new HttpClient(handler);
             if (!string.IsNullOrWhiteSpace(cfg.User))
@@ -55,6 +55,11 @@ namespace ZalneTor.Gemeinsames
             }
             return http;
         }
+
+        /// <summary>
+        /// BaseUrl without a trailing '/', so a path starting with '/' can be appended.
+        /// </summary>
+        public static string BasisAdresse(Config cfg) => cfg.BaseUrl.TrimEnd('/');
 
         /// <summary>
         /// Logs only whether auth is set and which scheme, never the credential itself; any

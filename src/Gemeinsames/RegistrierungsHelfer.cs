@@ -60,7 +60,7 @@ namespace ZalneTor.Gemeinsames
             using var key = Registry.CurrentUser.OpenSubKey(subpath, false);
             var raw = key?.GetValue("NORREFENErlaubteOrdner")?.ToString() ?? "";
             return raw
-                .Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                .Split(';').Select(x => x.Trim()).Where(x => x.Length > 0)
                 .Where(x => x != "." && x != ".." && x.IndexOfAny(System.IO.Path.GetInvalidFileNameChars()) < 0)
                 .Where(x => !x.Contains('/') && !x.Contains('\\'))
                 .Distinct(StringComparer.OrdinalIgnoreCase)

@@ -88,7 +88,7 @@ public sealed class ProgrammInstallationsDienst
         // the loop below still counts the bytes.
         if (antwort.Content.Headers.ContentLength is long groesse && groesse > max)
             throw new InvalidOperationException("Serverantwort ist zu gross.");
-        await using Stream quelle = await antwort.Content.ReadAsStreamAsync();
+        using Stream quelle = await antwort.Content.ReadAsStreamAsync();
         using var puffer = new MemoryStream();
         byte[] block = new byte[64 * 1024];
         int n;
@@ -300,7 +300,7 @@ public sealed class ProgrammInstallationsDienst
             using var antwort = intern ? await LadeInterneDateiAsync(http, url, token) : await LadeExterneDateiAsync(http, url);
             if (antwort.Content.Headers.ContentLength is long groesse && groesse > MaxDateiBytes)
                 throw new InvalidOperationException("Installationsdatei zu gross.");
-            await using Stream quelle = await antwort.Content.ReadAsStreamAsync();
+            using Stream quelle = await antwort.Content.ReadAsStreamAsync();
             using (var ziel = new FileStream(datei, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             using (var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
             {
@@ -366,6 +366,6 @@ public sealed class ProgrammInstallationsDienst
         // refused rather than passed on wrongly.
         if (roh.Contains('"') || roh.Contains('\r') || roh.Contains('\n'))
             throw new InvalidOperationException("Installationsargumente muessen einfache, leerzeichengetrennte Schalter sein.");
-        return roh.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        return roh.Split(' ').Select(x => x.Trim()).Where(x => x.Length > 0);
     }
 }
