@@ -167,6 +167,7 @@ public sealed class NorrefenAktualisierer : IAktualisierer
         string[]? erlaubt = RegistrierungsHelfer.LesePcProfil(_cfg) == "Eingeschraenkt"
             ? RegistrierungsHelfer.LeseErlaubteOrdner(_cfg)
             : null;
+        string basis = Path.GetFullPath(_cfg.NorrefenOrdner);
         using var zip = ZipFile.OpenRead(paket);
         var ordnerDateien = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
         foreach (var eintrag in zip.Entries)
@@ -182,15 +183,15 @@ public sealed class NorrefenAktualisierer : IAktualisierer
                 dateien.Add(name.Substring(trenner + 1));
             }
             if (name.EndsWith("/")) continue;
-            string ziel = Path.Combine(_cfg.NorrefenOrdner, name);
+            string ziel = Path.Combine(basis, name);
             Directory.CreateDirectory(Path.GetDirectoryName(ziel)!);
             eintrag.ExtractToFile(ziel, true);
         }
-        _log.Log($"[RELEASES] Entpackt nach {_cfg.NorrefenOrdner}: {string.Join(", ", ordnerDateien.Keys)}");
+        _log.Log($"[RELEASES] Entpackt nach {basis}: {string.Join(", ", ordnerDateien.Keys)}");
 
         foreach (var paar in ordnerDateien)
         {
-            string ordnerPfad = Path.Combine(_cfg.NorrefenOrdner, paar.Key);
+            string ordnerPfad = Path.Combine(basis, paar.Key);
             string[] vorhanden = Directory.GetFiles(ordnerPfad, "*", SearchOption.AllDirectories);
             var veraltet = vorhanden
                 .Where(d => !paar.Value.Contains(d.Substring(ordnerPfad.Length).TrimStart('\\', '/').Replace('\\', '/')))
