@@ -85,6 +85,8 @@ public sealed class Pc : IDisposable
         psi.EnvironmentVariables["DRANEBEX_SERVER_PORT"] = ServerUmgebung.Port;
         psi.EnvironmentVariables["DRANEBEX_SERVER_DATEN"] = _server.Daten;
         psi.EnvironmentVariables["ZALNETOR_EXE"] = Exe;
+        // HKLM of this PC too, so release IDs written there stay with it.
+        psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Ordner, "hklm");
         foreach (var paar in umgebung) psi.EnvironmentVariables[paar.Key] = paar.Value;
         using var prozess = Process.Start(psi)!;
         prozess.StandardOutput.ReadToEnd();
