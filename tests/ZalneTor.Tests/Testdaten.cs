@@ -26,4 +26,14 @@ internal static class Testdaten
             using (var schreiber = new StreamWriter(zip.CreateEntry(name).Open()))
                 schreiber.Write(inhalt);
     }
+
+    /// <summary>
+    /// Offers this build of ZalneTor under the given version on the server.
+    /// </summary>
+    public static void LegeUpdaterAn(ServerUmgebung server, string version, string exe)
+    {
+        Directory.CreateDirectory(server.Pfad("updater"));
+        File.Copy(exe, server.Pfad("updater", "ZalneTor.exe"), true);
+        File.WriteAllText(server.Pfad("updater", "version.txt"), version);
+    }
 }
