@@ -26,8 +26,15 @@ internal class Program
     /// ausgeführt, wo await erlaubt ist.
     /// </summary>
     [STAThread]
-    private static int Main(string[] args) =>
-        MainImpl(args).GetAwaiter().GetResult();
+    private static int Main(string[] args)
+    {
+        // Without this, the first dialog installs a WinForms SynchronizationContext on this thread,
+        // and every later await would wait for this thread, which blocks in GetResult: a deadlock.
+        // Without a display (Mono) WinForms cannot start, and then no dialog can install it either.
+        try { WindowsFormsSynchronizationContext.AutoInstall = false; }
+        catch (TypeInitializationException) { }
+        return MainImpl(args).GetAwaiter().GetResult();
+    }
 
     /// <summary>
     /// Runs the whole flow. The order matters: self-replace, then elevation, then installing to the

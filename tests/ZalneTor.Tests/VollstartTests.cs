@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Xunit;
 
 namespace ZalneTor.Tests;
@@ -53,5 +54,28 @@ public sealed class VollstartTests : IDisposable
         Assert.Contains("/api/register/ Status=400", _pc.Log);
         Assert.Contains("[INSTALLATION][ABBRUCH] Kein API-Token vorhanden", _pc.Log);
         Assert.Null(_pc.LeseWert(Pc.RegPfad, "ApiToken"));
+    }
+
+    [Fact]
+    public void InteraktiverVollstartLaeuftNachDenDialogenWeiter()
+    {
+        string code = "CODE-" + Guid.NewGuid().ToString("N");
+        _server.Schreibe("", "installationscodes", code);
+        using var xvfb = Process.Start(new ProcessStartInfo("Xvfb", ":97 -screen 0 1024x768x24") { UseShellExecute = false, RedirectStandardError = true })!;
+        // Confirms the profile dialog and then the release selection, as a user would with Enter.
+        using var benutzer = Process.Start(new ProcessStartInfo("bash", "-c \"export DISPLAY=:97; "
+            + "timeout 60 xdotool search --sync --name 'ZalneTor - PC einrichten' windowfocus --sync key Return && "
+            + "timeout 60 xdotool search --sync --name 'NORREFEN-Version' windowfocus --sync key Return\"") { UseShellExecute = false })!;
+        try
+        {
+            Assert.Equal(0, _pc.Starte(new Dictionary<string, string> { ["DISPLAY"] = ":97" },
+                "--elevated", "--installiert-weiter", "--kunden-id=12", "--install-code=" + code));
+            Assert.Equal("PfiffiX", _pc.LeseWert(Pc.RegPfad, "NORREFENPcProfil"));
+            Assert.Equal(Testdaten.Neueste, _pc.LeseWert(Pc.RegPfad, "NORREFENReleaseId"));
+        }
+        finally
+        {
+            xvfb.Kill();
+        }
     }
 }
