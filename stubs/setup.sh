@@ -13,7 +13,9 @@ gcc -shared -fPIC -O2 -Wall -o "$stubs/native/build/libkernel32.so" "$stubs/nati
 zert="$stubs/server/zertifikat"
 if [ ! -f "$zert/localhost.crt" ]; then
   mkdir -p "$zert"
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=localhost" \
+  # A subject of its own per certificate, so that Mono, which finds a trusted issuer by its
+  # subject, never takes one left in its store by an earlier setup for this one.
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=localhost/O=ZalneTor stand-in $(date +%s%N)" \
     -addext "subjectAltName=DNS:localhost,IP:127.0.0.1" -addext "basicConstraints=critical,CA:TRUE" \
     -keyout "$zert/localhost.key" -out "$zert/localhost.crt" 2>/dev/null
 fi

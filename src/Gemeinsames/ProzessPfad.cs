@@ -1,6 +1,6 @@
 using System.Reflection;
 
-namespace ZalneTor;
+namespace ZalneTor.Gemeinsames;
 
 /// <summary>
 /// Environment.ProcessPath for .NET Framework: the path of the started ZalneTor.exe. Under Mono

@@ -75,7 +75,7 @@ public sealed class VollstartTests : IDisposable
         }
         finally
         {
-            xvfb.Kill();
+            if (!xvfb.HasExited) xvfb.Kill();
         }
     }
 }
