@@ -62,10 +62,13 @@ public sealed class VollstartTests : IDisposable
         string code = "CODE-" + Guid.NewGuid().ToString("N");
         _server.Schreibe("", "installationscodes", code);
         using var xvfb = Process.Start(new ProcessStartInfo("Xvfb", ":97 -screen 0 1024x768x24") { UseShellExecute = false, RedirectStandardError = true })!;
-        // Confirms the profile dialog and then the release selection, as a user would with Enter.
+        for (int versuch = 0; versuch < 100 && !DisplayBereit(); versuch++) Thread.Sleep(100);
+        // Confirms the profile dialog and then the release selection, as a user would with Enter;
+        // pressed again while the dialog is still there, since a window can show before it reads keys.
         using var benutzer = Process.Start(new ProcessStartInfo("bash", "-c \"export DISPLAY=:97; "
-            + "timeout 60 xdotool search --sync --name 'ZalneTor - PC einrichten' windowfocus --sync key Return && "
-            + "timeout 60 xdotool search --sync --name 'NORREFEN-Version' windowfocus --sync key Return\"") { UseShellExecute = false })!;
+            + "bestaetige() { timeout 60 xdotool search --sync --name \\\"$1\\\" > /dev/null || return 1; "
+            + "for i in $(seq 30); do xdotool search --name \\\"$1\\\" windowfocus key Return 2> /dev/null || return 0; sleep 1; done; }; "
+            + "bestaetige 'ZalneTor - PC einrichten' && bestaetige 'NORREFEN-Version'\"") { UseShellExecute = false })!;
         try
         {
             Assert.Equal(0, _pc.Starte(new Dictionary<string, string> { ["DISPLAY"] = ":97" },
@@ -77,5 +80,16 @@ public sealed class VollstartTests : IDisposable
         {
             if (!xvfb.HasExited) xvfb.Kill();
         }
+    }
+
+    private static bool DisplayBereit()
+    {
+        var psi = new ProcessStartInfo("xdotool", "getmouselocation") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        psi.EnvironmentVariables["DISPLAY"] = ":97";
+        using var xdotool = Process.Start(psi)!;
+        xdotool.StandardOutput.ReadToEnd();
+        xdotool.StandardError.ReadToEnd();
+        xdotool.WaitForExit();
+        return xdotool.ExitCode == 0;
     }
 }
