@@ -61,20 +61,25 @@ public sealed class VollstartTests : IDisposable
     {
         string code = "CODE-" + Guid.NewGuid().ToString("N");
         _server.Schreibe("", "installationscodes", code);
+        _server.Schreibe("{\"SchemaVersion\":1,\"status\":\"ok\",\"Programme\":[]}", "downloads", "katalog.json");
         using var xvfb = Process.Start(new ProcessStartInfo("Xvfb", ":97 -screen 0 1024x768x24") { UseShellExecute = false, RedirectStandardError = true })!;
         for (int versuch = 0; versuch < 100 && !DisplayBereit(); versuch++) Thread.Sleep(100);
         // Confirms the profile dialog and then the release selection, as a user would with Enter;
         // pressed again while the dialog is still there, since a window can show before it reads keys.
+        // Then closes the program catalogue with Escape once it has loaded, or after 30 s.
         using var benutzer = Process.Start(new ProcessStartInfo("bash", "-c \"export DISPLAY=:97; "
             + "bestaetige() { timeout 60 xdotool search --sync --name \\\"$1\\\" > /dev/null || return 1; "
-            + "for i in $(seq 30); do xdotool search --name \\\"$1\\\" windowfocus key Return 2> /dev/null || return 0; sleep 1; done; }; "
-            + "bestaetige 'ZalneTor - PC einrichten' && bestaetige 'NORREFEN-Version'\"") { UseShellExecute = false })!;
+            + "for i in $(seq 30); do xdotool search --name \\\"$1\\\" windowfocus key ${2:-Return} 2> /dev/null || return 0; sleep 1; done; }; "
+            + "bestaetige 'ZalneTor - PC einrichten' && bestaetige 'NORREFEN-Version' && "
+            + "for i in $(seq 30); do grep -qs 'Installationskatalog geladen' " + Path.Combine(_pc.Lauf, "Logs") + "/* && break; sleep 1; done; "
+            + "bestaetige 'Programme installieren' Escape\"") { UseShellExecute = false })!;
         try
         {
             Assert.Equal(0, _pc.Starte(new Dictionary<string, string> { ["DISPLAY"] = ":97" },
-                "--elevated", "--installiert-weiter", "--kunden-id=12", "--install-code=" + code));
+                "--elevated", "--installiert-weiter", "--kunden-id=12", "--install-code=" + code, "--programme-nach-installation"));
             Assert.Equal("PfiffiX", _pc.LeseWert(Pc.RegPfad, "NORREFENPcProfil"));
             Assert.Equal(Testdaten.Neueste, _pc.LeseWert(Pc.RegPfad, "NORREFENReleaseId"));
+            Assert.Contains("[PROGRAMME] Vom Server freigegebener Installationskatalog geladen: 0 Eintraege.", _pc.Log);
         }
         finally
         {
