@@ -25,4 +25,12 @@ if ! laeuft; then
   echo $! > "$daten/server.pid"
   for _ in $(seq 300); do laeuft && break; sleep 0.1; done
 fi
+# A full run restarts ZalneTor with C:\DRANEBEX\NORREFEN DRANEBEX\Updater as working directory, and
+# what it starts keeps that one; a link C: there back to this folder's C: keeps one drive for all.
+# No walk of ZalneTor enters it: the release clean-up walks only the release's top-level folders
+# (only a release holding a folder Updater would), and the search for PfiffiX skips links.
+updater="C:/DRANEBEX/NORREFEN DRANEBEX/Updater"
+if [ ! -L C: ] && [ ! -e "$updater/C:" ]; then
+  mkdir -p "$updater" && ln -s ../../.. "$updater/C:"
+fi
 exec mono "${ZALNETOR_EXE:-$stubs/../src/bin/Debug/net48/ZalneTor.exe}" "$@"

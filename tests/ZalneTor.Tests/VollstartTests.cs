@@ -38,6 +38,7 @@ public sealed class VollstartTests : IDisposable
         Assert.Contains("--modus=nur-laufwerke --silent", File.ReadAllText(Aufgabe("ZalneTor Netzlaufwerke")));
         Assert.True(File.Exists(_server.Pfad("uploads", _pc.MachineGuid + ".csv")));
         Assert.Equal(Testdaten.Neueste, _pc.LeseWert(Pc.RegPfad, "NORREFENReleaseId"));
+        Assert.Equal("c8", File.ReadAllText(Path.Combine(_pc.Lauf, "C:", "DRANEBEX", "NORREFEN DRANEBEX", "Programm", "c.txt")));
         Assert.Contains("[TASK] Aufgabe 'ZalneTor OnlineCheck' gestartet.", _pc.Log);
 
         // A second full run keeps the existing drive task.
