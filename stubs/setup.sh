@@ -16,13 +16,16 @@ if [ ! -f "$zert/localhost.crt" ]; then
   # A subject of its own per certificate, so that Mono, which finds a trusted issuer by its
   # subject, never takes one left in its store by an earlier setup for this one.
   openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=localhost/O=ZalneTor stand-in $(date +%s%N)" \
-    -addext "subjectAltName=DNS:localhost,IP:127.0.0.1" -addext "basicConstraints=critical,CA:TRUE" \
+    -addext "subjectAltName=DNS:localhost,DNS:spiegel.localhost,IP:127.0.0.1" -addext "basicConstraints=critical,CA:TRUE" \
     -keyout "$zert/localhost.key" -out "$zert/localhost.crt" 2>/dev/null
 fi
 if ! cmp -s "$zert/localhost.crt" /usr/local/share/ca-certificates/zalnetor-stub-localhost.crt; then
   cp "$zert/localhost.crt" /usr/local/share/ca-certificates/zalnetor-stub-localhost.crt
   update-ca-certificates >/dev/null
 fi
+
+# A second name of this machine for the server's download mirror (downloads/spiegel.txt).
+grep -qw spiegel.localhost /etc/hosts || echo "127.0.0.1 spiegel.localhost" >> /etc/hosts
 
 dotnet build "$stubs/server" -nologo -v q
 

@@ -82,8 +82,10 @@ public sealed class ProgrammInstallationsDienst
     private static async Task<byte[]> HoleBegrenzt(HttpClient http, HttpRequestMessage anfrage, int max)
     {
         using var msg = anfrage;
+        // Taken before sending, since a followed redirect rewrites msg.RequestUri.
+        var adresse = msg.RequestUri!;
         using var antwort = await http.SendAsync(msg, HttpCompletionOption.ResponseHeadersRead);
-        PruefeAntwort(antwort, msg.RequestUri!);
+        PruefeAntwort(antwort, adresse);
         // Content-Length is only a fast early rejection. The header can be missing or wrong, so
         // the loop below still counts the bytes.
         if (antwort.Content.Headers.ContentLength is long groesse && groesse > max)

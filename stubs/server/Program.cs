@@ -6,6 +6,8 @@
 //   netzlaufwerke/<MachineGuid>.json    drive configuration of a PC, served as it is
 //   uploads/<file>                      files received through /api/telemetry/submit/
 //   downloads/katalog.json, downloads/dateien/<Kennung>   program catalogue and its files
+//   downloads/spiegel.txt               address of a download mirror, e.g. https://spiegel.localhost:8443;
+//                                       downloads asked of another host are redirected there
 //   releases/<id>/paket.zip [sha256]    NORREFEN releases; the IDs sorted descending are newest first
 //   updater/ZalneTor.exe, updater/version.txt             the ZalneTor build on offer
 //   onlineaktionen/<MachineGuid>.json   pending actions [{"id":7,"modus":"nur-update"}]; reported
@@ -105,6 +107,9 @@ app.MapGet("/api/downloads/", (HttpRequest req, string anwendung, string? datei)
     var (_, fehler) = PruefeToken(req);
     if (fehler != null) return fehler;
     if (anwendung != "ZalneTor") return Results.NotFound();
+    string spiegel = Pfad("downloads", "spiegel.txt");
+    if (File.Exists(spiegel) && new Uri(File.ReadAllText(spiegel).Trim()) is var ziel && ziel.Host != req.Host.Host)
+        return Results.Redirect(new Uri(ziel, req.Path + req.QueryString).AbsoluteUri);
     return datei == null
         ? Datei(Pfad("downloads", "katalog.json"), "application/json")
         : Datei(Pfad("downloads", "dateien", Path.GetFileName(datei)), "application/octet-stream");

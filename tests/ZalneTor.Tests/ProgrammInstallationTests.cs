@@ -39,6 +39,7 @@ public sealed class ProgrammInstallationTests : IDisposable
         Environment.SetEnvironmentVariable("PATH", _vorherPath);
         Environment.SetEnvironmentVariable("HOME", _vorherHome);
         Registry.CurrentUser.DeleteSubKeyTree(_regPfad, false);
+        File.Delete(_server.Pfad("downloads", "spiegel.txt"));
         _pc.Dispose();
     }
 
@@ -84,6 +85,11 @@ public sealed class ProgrammInstallationTests : IDisposable
         Assert.Equal(0, await dienst.InstalliereAsync(katalog[2], new Progress<string>(fortschritt.Add)));
         Assert.Matches(@"\t/i \S+\.msi /qn", File.ReadAllText(Path.Combine(_pc.Home, ".windows-stubs", "msiexec.log")));
         Assert.Contains("[PROGRAMME] WERKZEUG: ExitCode=0", _log);
+
+        // A catalogue that the server redirects to another host is refused.
+        _server.Schreibe("https://spiegel.localhost:" + ServerUmgebung.Port, "downloads", "spiegel.txt");
+        var umgeleitet = await Assert.ThrowsAsync<InvalidOperationException>(() => dienst.LadeKatalogAsync());
+        Assert.Contains("unerlaubte Adresse", umgeleitet.Message);
     }
 
     [Fact]
