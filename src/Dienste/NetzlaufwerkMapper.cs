@@ -41,7 +41,7 @@ using System.Runtime.InteropServices;
 //   }
 //
 // Modi:
-//   Verbindungsart = 1 (Verbindung)           -> net use Laufwerk + optional Anzeigename via Shell
+//   Verbindungsart = 1 (Verbindung)           -> net use Laufwerk (mit Zugangsdaten WNetAddConnection2) + optional Anzeigename via Shell
 //   Verbindungsart = 3 (WebDAV)               -> Windows WebClient mit geprueftem HTTPS-URL
 //   Verbindungsart = 4 (Desktop-Verknuepfung) -> Verknuepfung auf Desktop des angemeldeten Users
 //
@@ -62,6 +62,16 @@ namespace ZalneTor.Dienste
 
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern uint GetLogicalDrives();
+
+        [DllImport("mpr.dll", EntryPoint = "WNetAddConnection2W", CharSet = CharSet.Unicode)]
+        private static extern int WNetAddConnection2(NetzRessource ressource, string kennwort, string benutzer, int flags);
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private sealed class NetzRessource
+        {
+            public int Bereich, Typ = 1 /* RESOURCETYPE_DISK */, Anzeigetyp, Verwendung;
+            public string? LokalerName, RemoteName, Kommentar, Anbieter;
+        }
 
         #endregion
 
@@ -405,14 +415,13 @@ namespace ZalneTor.Dienste
             var args = new StringBuilder();
             args.Append($"use {buchstabe} ");
             args.Append($"\"{pfadUnc}\"");
-            if (!string.IsNullOrEmpty(benutzer) && passwort != null)
-            {
-                args.Append($" \"{passwort}\"");
-                args.Append($" /user:\"{benutzer}\"");
-            }
             args.Append(" /persistent:no");
 
-            int rc = await StarteNetUseAsync(args.ToString(), false);
+            // With credentials mpr.dll connects, so the password is on no command line that other
+            // processes can read; flags 0 keeps the connection not persistent.
+            int rc = !string.IsNullOrEmpty(benutzer) && passwort != null
+                ? WNetAddConnection2(new NetzRessource { LokalerName = buchstabe, RemoteName = pfadUnc }, passwort, benutzer!, 0)
+                : await StarteNetUseAsync(args.ToString(), false);
 
             if (rc == 0)
             {

@@ -1,16 +1,21 @@
-/* Shared by the mpr.dll and kernel32 stand-ins: reads the drive state that the net.exe stand-in
+/* Shared by the mpr.dll and kernel32 stand-ins: the drive state that the net.exe stand-in
  * (stubs/bin/net.exe) keeps in $HOME/.windows-stubs/net-use.txt, one "X:<TAB>UNC<TAB>user" line
  * each. */
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 
+static void netzlaufwerke_datei(char *pfad, size_t groesse)
+{
+    const char *home = getenv("HOME");
+    snprintf(pfad, groesse, "%s/.windows-stubs/net-use.txt", home ? home : "");
+}
+
 /* Calls fund(letter, unc, kontext) for every mapped drive; stops when it returns non-zero. */
 static int lies_netzlaufwerke(int (*fund)(char, const char *, void *), void *kontext)
 {
     char pfad[4096], zeile[4096];
-    const char *home = getenv("HOME");
-    snprintf(pfad, sizeof pfad, "%s/.windows-stubs/net-use.txt", home ? home : "");
+    netzlaufwerke_datei(pfad, sizeof pfad);
     FILE *f = fopen(pfad, "r");
     if (!f) return 0;
     int ergebnis = 0;

@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace ZalneTor.Tests;
@@ -55,6 +56,8 @@ public sealed class NetzlaufwerkTests : IDisposable
             @"W:	\\dav.example.tld@SSL@8443\DavWWWRoot\akten\2026	"
         }, File.ReadAllLines(NetUse));
         Assert.Contains("[LAUFWERKE] Passwort entschluesselt (KeyRing-Index=0).", _pc.Log);
+        // N: has a password and is connected through mpr.dll, not on a net.exe command line.
+        Assert.Equal(2, Regex.Matches(_pc.Log, "net.exe wird gestartet").Count);
         string hash = BitConverter.ToString(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(json))).Replace("-", "");
         Assert.Equal(hash, File.ReadAllText(ErfolgsHash), StringComparer.OrdinalIgnoreCase);
 
