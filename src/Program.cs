@@ -580,6 +580,8 @@ internal class Program
         string aktuell = Path.GetFullPath(SelbstUpdateHelfer.SelbstPfad());
         string ziel = Path.GetFullPath(InstallationsPfad);
         if (string.Equals(aktuell, ziel, StringComparison.OrdinalIgnoreCase)) return null;
+        // A silent run shows no message box; it only ends with 1.
+        bool silent = HatCliFlag("--silent") || Environment.GetEnvironmentVariable("NORREFEN_SILENT") == "1";
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(ziel)!);
@@ -591,7 +593,7 @@ internal class Program
                 using var a = File.OpenRead(ziel); using var b = File.OpenRead(aktuell);
                 if (!SHA256.HashData(a).SequenceEqual(SHA256.HashData(b)))
                 {
-                    System.Windows.Forms.MessageBox.Show("Am Installationsort existiert bereits ein anderer ZalneTor.\r\nDieser wird aus Sicherheitsgruenden nicht direkt ueberschrieben.\r\nBitte die vorhandene Installation ueber den normalen Self-Update-Weg aktualisieren.", "ZalneTor - Installation", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                    if (!silent) System.Windows.Forms.MessageBox.Show("Am Installationsort existiert bereits ein anderer ZalneTor.\r\nDieser wird aus Sicherheitsgruenden nicht direkt ueberschrieben.\r\nBitte die vorhandene Installation ueber den normalen Self-Update-Weg aktualisieren.", "ZalneTor - Installation", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
                     return 1;
                 }
             }
@@ -608,7 +610,7 @@ internal class Program
         }
         catch (Exception ex)
         {
-            System.Windows.Forms.MessageBox.Show($"Erstinstallation fehlgeschlagen:\r\n{ex.Message}", "ZalneTor - Installation", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+            if (!silent) System.Windows.Forms.MessageBox.Show($"Erstinstallation fehlgeschlagen:\r\n{ex.Message}", "ZalneTor - Installation", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
             return 1;
         }
     }

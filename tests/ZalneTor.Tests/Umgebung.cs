@@ -56,6 +56,7 @@ public sealed class Pc : IDisposable
     public string Exe => Path.Combine(Lauf, "ZalneTor.exe");
     public string MachineGuid { get; } = Guid.NewGuid().ToString();
     public string Token { get; private set; } = "";
+    public string Fehlerausgabe { get; private set; } = "";
 
     public Pc(ServerUmgebung server)
     {
@@ -90,7 +91,7 @@ public sealed class Pc : IDisposable
         foreach (var paar in umgebung) psi.EnvironmentVariables[paar.Key] = paar.Value;
         using var prozess = Process.Start(psi)!;
         prozess.StandardOutput.ReadToEnd();
-        prozess.StandardError.ReadToEnd();
+        Fehlerausgabe = prozess.StandardError.ReadToEnd();
         Assert.True(prozess.WaitForExit(180_000), "ZalneTor endet nicht");
         var frist = DateTime.Now.AddMinutes(3);
         while (LaufendeKopien() && DateTime.Now < frist) Thread.Sleep(200);

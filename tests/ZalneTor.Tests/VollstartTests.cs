@@ -49,6 +49,18 @@ public sealed class VollstartTests : IDisposable
     }
 
     [Fact]
+    public void StillerVollstartLaesstEinenAnderenZalneTorAmZielOhneDialog()
+    {
+        string ziel = Path.Combine(_pc.Lauf, "C:", "DRANEBEX", "NORREFEN DRANEBEX", "Updater", "ZalneTor.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(ziel)!);
+        File.WriteAllText(ziel, "andere Version");
+        // Without a display, a message box would end the run with an unhandled exception.
+        Assert.Equal(1, _pc.Starte(new Dictionary<string, string> { ["DISPLAY"] = "" }, "--silent", "--elevated"));
+        Assert.DoesNotContain("Unhandled Exception", _pc.Fehlerausgabe);
+        Assert.Equal("andere Version", File.ReadAllText(ziel));
+    }
+
+    [Fact]
     public void FalscherInstallationscodeBrichtMitEinsAb()
     {
         Assert.Equal(1, _pc.Starte("--silent", "--elevated", "--installiert-weiter", "--profil=pfiffix", "--install-code=UNBEKANNT"));
