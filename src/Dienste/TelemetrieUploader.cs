@@ -275,10 +275,9 @@ namespace ZalneTor.Dienste
 
         private static string? ReadCustomerIdFromRegistry(Config cfg)
         {
-            // The root hive is chosen by the "HKLM" prefix, anything else is treated as HKCU;
-            // Substring(4) assumes a four-letter prefix such as "HKLM" or "HKCU" and throws if
-            // RegPath is shorter.
-            RegistryKey rootKey = cfg.RegPath.StartsWith("HKLM", StringComparison.OrdinalIgnoreCase) ? Registry.LocalMachine : Registry.CurrentUser;
+            // Always HKCU, where RegistrierungsHelfer writes the customer ID; Substring(4) assumes a
+            // four-letter prefix such as "HKLM" or "HKCU" and throws if RegPath is shorter.
+            RegistryKey rootKey = Registry.CurrentUser;
             var subPath = cfg.RegPath.Substring(4).TrimStart('\\');
             using var k = rootKey.OpenSubKey(subPath);
             // Unlike ReadCustomerId, this version has no try/catch, so a registry access error
@@ -628,9 +627,9 @@ namespace ZalneTor.Dienste
         {
             try
             {
-                // HKLM prefix selects the machine hive, anything else HKCU; the first four
-                // characters are always dropped.
-                RegistryKey rootKey2 = cfg.RegPath.StartsWith("HKLM", StringComparison.OrdinalIgnoreCase) ? Registry.LocalMachine : Registry.CurrentUser;
+                // Always HKCU, where the customer ID is written; the first four characters are
+                // always dropped.
+                RegistryKey rootKey2 = Registry.CurrentUser;
                 var subPath2 = cfg.RegPath.Substring(4).TrimStart('\\');
                 using var k = rootKey2.OpenSubKey(subPath2, false);
                 return k?.GetValue("FirmenIDCSR")?.ToString() ?? "";

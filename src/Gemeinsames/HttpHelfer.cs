@@ -396,12 +396,9 @@ namespace ZalneTor.Gemeinsames
 
         private static string LeseFirmenId(Config cfg)
         {
-            // Unlike GetRegistrySubPath there is no length guard, so a RegPath shorter than four
-            // characters throws here.
-            var subpath = cfg.RegPath.Substring(4).TrimStart('\\');
-            using var key = cfg.RegPath.StartsWith("HKLM", StringComparison.OrdinalIgnoreCase)
-                ? Registry.LocalMachine.OpenSubKey(subpath)
-                : Registry.CurrentUser.OpenSubKey(subpath);
+            // Under CurrentUser, where RegistrierungsHelfer writes the customer ID.
+            var subpath = GetRegistrySubPath(cfg.RegPath);
+            using var key = Registry.CurrentUser.OpenSubKey(subpath);
             return key?.GetValue("FirmenIDCSR")?.ToString();
         }
         /// <summary>

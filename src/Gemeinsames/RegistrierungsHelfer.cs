@@ -135,9 +135,8 @@ namespace ZalneTor.Gemeinsames
         public static string LeseKundenId(Config cfg)
         {
             var subpath = cfg.RegPath.Substring(4).TrimStart('\\');
-            using var key = cfg.RegPath.StartsWith("HKLM", StringComparison.OrdinalIgnoreCase)
-                ? Registry.LocalMachine.OpenSubKey(subpath)
-                : Registry.CurrentUser.OpenSubKey(subpath);
+            // Read where SchreibeKundenId and StelleFirmenIdDranebexSicher write it, whatever the hive.
+            using var key = Registry.CurrentUser.OpenSubKey(subpath);
             return key?.GetValue("FirmenIDCSR")?.ToString();
         }
 
