@@ -198,12 +198,10 @@ namespace ZalneTor.Dienste
             foreach (var path in files)
             {
                 var localName = Path.GetFileName(path); // nur für Logs hier
-                // Zusatz-XML als eigene Spalte an die CSV anhaengen, BEVOR die Datei hochgeladen wird.
-                await CsvUmZusatzXmlErweiternAsync(path, Log);
-                // The XML extension above runs outside this try, so an IO error there aborts the
-                // whole loop instead of only skipping this file.
                 try
                 {
+                    // Zusatz-XML als eigene Spalte an die CSV anhaengen, BEVOR die Datei hochgeladen wird.
+                    await CsvUmZusatzXmlErweiternAsync(path, Log);
                     Log($"[UPLOAD] Sende {localName} als {serverFileName} …");
 
                     // Request, multipart content and file stream are created per file and disposed

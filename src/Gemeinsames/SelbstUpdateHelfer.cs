@@ -107,6 +107,7 @@ namespace ZalneTor.Gemeinsames
                 var bakPath = zielExe + ".bak";
 
                 Exception lastEx = null;
+                bool bakAngelegt = false;
 
                 const int maxTries = 30; // ~6s bei 200ms
                 const int delayMs = 200;
@@ -117,12 +118,12 @@ namespace ZalneTor.Gemeinsames
                 {
                     try
                     {
-                        // The backup is refreshed on every attempt, so if the replace copy fails
-                        // after partly writing, the .bak may already hold that partial file.
-                        if (System.IO.File.Exists(zielExe))
+                        // The backup is taken until one copy succeeds, so a later attempt never
+                        // replaces it with a target that a failed replace copy partly wrote.
+                        if (!bakAngelegt && System.IO.File.Exists(zielExe))
                         {
                             // Backup anlegen (überschreibt vorhandenes .bak)
-                            try { System.IO.File.Copy(zielExe, bakPath, true); } catch { /* ignore */ }
+                            try { System.IO.File.Copy(zielExe, bakPath, true); bakAngelegt = true; } catch { /* ignore */ }
                         }
 
                         // Ersetzung

@@ -128,9 +128,9 @@ public static class SysteminfoErweiterungen
                 continue;
             }
 
-            // A value without offset is read as local time, then reported as local time without
+            // Windows stores the value in UTC without offset; it is reported as local time without
             // offset.
-            if (DateTimeOffset.TryParse(wert, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var zeitpunkt))
+            if (DateTimeOffset.TryParse(wert, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var zeitpunkt))
             {
                 return zeitpunkt.LocalDateTime.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
             }
