@@ -11,7 +11,7 @@ gcc -shared -fPIC -O2 -Wall -o "$stubs/native/build/libmpr.so" "$stubs/native/mp
 gcc -shared -fPIC -O2 -Wall -o "$stubs/native/build/libkernel32.so" "$stubs/native/kernel32.c"
 
 zert="$stubs/server/zertifikat"
-if [ ! -f "$zert/localhost.crt" ]; then
+if ! openssl x509 -in "$zert/localhost.crt" -noout -ext subjectAltName 2>/dev/null | grep -q spiegel.localhost; then
   mkdir -p "$zert"
   # A subject of its own per certificate, so that Mono, which finds a trusted issuer by its
   # subject, never takes one left in its store by an earlier setup for this one.
