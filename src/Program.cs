@@ -96,8 +96,8 @@ internal class Program
         // is absent. A null result means this process already runs from InstallationsPfad and
         // should go on. Any other value is the exit code after the installed copy has been
         // started.
-        Betriebsart istFrischInstallieren = ErmittleBetriebsart(args);
-        if (istFrischInstallieren == Betriebsart.Alles &&
+        Betriebsart startModus = ErmittleBetriebsart(args);
+        if (startModus == Betriebsart.Alles &&
             !args.Any(a => string.Equals(a, InstalliertWeiterFlag, StringComparison.OrdinalIgnoreCase)) &&
             InstalliereAmStandardPfadUndStarteNeu(args) is { } installStatus)
         {
@@ -185,13 +185,13 @@ internal class Program
             // The value is trimmed first. NumberStyles.None then rejects signs and group
             // separators, and zero is rejected too. So "12" is accepted, while "+12", "1,000" and
             // "0" end the run with 2.
-            if (!int.TryParse(kundenIdArg.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out int ksv) || ksv <= 0)
+            if (!int.TryParse(kundenIdArg.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out int kundenIdWert) || kundenIdWert <= 0)
             {
                 logger.Log("[KUNDEN-ID][FEHLER] --kunden-id= erwartet eine positive ganze Zahl.");
                 return 2;
             }
 
-            kundenIdAuswahl = ksv;
+            kundenIdAuswahl = kundenIdWert;
         }
 
         if (modus == Betriebsart.ProfilSetzen)
@@ -236,7 +236,7 @@ internal class Program
             if (profilEnde == "Eingeschraenkt" && kundenIdAuswahl == null)
             {
                 // Bereits gespeicherte Kunden-ID bleibt gueltig (Zweitlauf/Task).
-                if (!int.TryParse(RegistrierungsHelfer.LeseKundenId(cfg), out int kids) || kids <= 0)
+                if (!int.TryParse(RegistrierungsHelfer.LeseKundenId(cfg), out int gespeicherteKundenId) || gespeicherteKundenId <= 0)
                 {
                     logger.Log("[PROFIL][FEHLER] Fuer eingeschraenkte PCs ist eine DRANEBEX-Kunden-ID notwendig (--kunden-id=...).");
                     return 2;
@@ -272,7 +272,7 @@ internal class Program
 
         // Vor der privilegierten Installation muss der PC beim API erfolgreich
         // registriert werden. Scheitert der Claim, wird keine Installation gestartet.
-        bool NeueRegistrierung =
+        bool neueRegistrierung =
             modus == Betriebsart.Alles &&
             string.IsNullOrWhiteSpace(RegistrierungsHelfer.LeseApiToken(cfg));
         if (modus == Betriebsart.Alles)
@@ -345,12 +345,12 @@ internal class Program
                 logger.Log("[ONLINE][SELFUPDATE] Pruefe auf eine neue ZalneTor-Version.");
                 try
                 {
-                    int selfUpdateRow = await new NorrefenAktualisierer(cfg, logger).AusführenNurUpdaterAsync(silent, logDatei);
-                    if (selfUpdateRow != 0)
+                    int selfUpdateRueckgabe = await new NorrefenAktualisierer(cfg, logger).AusführenNurUpdaterAsync(silent, logDatei);
+                    if (selfUpdateRueckgabe != 0)
                     {
-                        logger.Log($"[ONLINE][SELFUPDATE][FEHLER] Rueckgabecode={selfUpdateRow}.");
+                        logger.Log($"[ONLINE][SELFUPDATE][FEHLER] Rueckgabecode={selfUpdateRueckgabe}.");
                         logger.Log("[ENDE] OnlineCheck – Selbstupdate-Pruefung fehlgeschlagen.");
-                        return rueckgabe != 0 ? rueckgabe : selfUpdateRow;
+                        return rueckgabe != 0 ? rueckgabe : selfUpdateRueckgabe;
                     }
 
                     logger.Log("[ONLINE][SELFUPDATE] Pruefung abgeschlossen.");
@@ -398,9 +398,9 @@ internal class Program
                     var netzlaufwerkHeal = new NetzlaufwerkTaskHelfer(cfg, logger);
                     await netzlaufwerkHeal.AusführenAsync(installieren: true, loeschenNachEinmalLauf: false);
                 }
-                catch (Exception healErfassung)
+                catch (Exception healFehler)
                 {
-                    logger.Log($"[TASK][WARN] Automatische Netzlaufwerk-Aufgabe konnte nicht geprueft werden: {healErfassung.GetType().Name}");
+                    logger.Log($"[TASK][WARN] Automatische Netzlaufwerk-Aufgabe konnte nicht geprueft werden: {healFehler.GetType().Name}");
                 }
             }
 
@@ -416,10 +416,9 @@ internal class Program
             // NurUpdater
             if (modus == Betriebsart.NurUpdater)
             {
-                var norrefen_c = new NorrefenAktualisierer(cfg, logger);
-                int r_nur = await norrefen_c.AusführenNurUpdaterAsync(silent, logDatei);
+                int rueckgabe = await new NorrefenAktualisierer(cfg, logger).AusführenNurUpdaterAsync(silent, logDatei);
                 logger.Log("[ENDE] NurUpdater – OK.");
-                return r_nur;
+                return rueckgabe;
             }
 
             // Upload läuft in Alles / NurUpload.
@@ -470,7 +469,7 @@ internal class Program
                     bool releaseAuswahl =
                         !silent &&
                         (HatCliFlag("--release-auswahl") ||
-                         (modus == Betriebsart.Alles && NeueRegistrierung));
+                         (modus == Betriebsart.Alles && neueRegistrierung));
 
                     int r = await new NorrefenAktualisierer(cfg, logger).AusführenAsync(silent, logDatei, releaseAuswahl);
 
