@@ -232,11 +232,6 @@ namespace ZalneTor.Dienste
 
         private async Task<NetzlaufwerkeConfig?> LadeNetzlaufwerkeConfigAsync(string url, string? cacheDateiPfad = null, string? erwarteteGuid = null)
         {
-            var handler = new HttpClientHandler
-            {
-                AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate
-            };
-
             using var client = HttpHelfer.ErzeugeHttpClientMitAuth(_cfg);
             client.Timeout = TimeSpan.FromSeconds(20);
             HttpHelfer.LoggeAuthStatus(client, _log.Log, "NetzlaufwerkMapper");
@@ -450,7 +445,7 @@ namespace ZalneTor.Dienste
                 _log.Log("[LAUFWERKE][WEBDAV] Ungueltige WebDAV-Adresse: " + pruefFehler);
                 return false;
             }
-            var widenEintrag = new NetzlaufwerkEintrag
+            var webDavEintrag = new NetzlaufwerkEintrag
             {
                 Laufwerksbuchstabe = eintrag.Laufwerksbuchstabe,
                 PfadUnc = unc,
@@ -461,7 +456,7 @@ namespace ZalneTor.Dienste
                 Aktiv = eintrag.Aktiv
             };
             _log.Log("[LAUFWERKE][WEBDAV] Verwende Windows-WebClient-Pfad: " + unc);
-            bool erfolg = await VerbindeEinzelnesLaufwerkAsync(widenEintrag);
+            bool erfolg = await VerbindeEinzelnesLaufwerkAsync(webDavEintrag);
             if (!erfolg) _log.Log("[LAUFWERKE][WEBDAV] Verbindung nicht hergestellt. Windows-Dienst 'WebClient', HTTPS-Zertifikat, Zugangsdaten und WebDAV-Unterstuetzung des Servers pruefen.");
             return erfolg;
         }
@@ -655,8 +650,8 @@ namespace ZalneTor.Dienste
         private static string HoleMachineGuid()
         {
             using var sub = Registry.CurrentUser.OpenSubKey(@"Software\DRANEBEX-SOFTWARE\PfiffiX");
-            string? simplyPrintGuid = sub?.GetValue("MachineGuid") as string;
-            if (!string.IsNullOrWhiteSpace(simplyPrintGuid)) return simplyPrintGuid;
+            string? pfiffixGuid = sub?.GetValue("MachineGuid") as string;
+            if (!string.IsNullOrWhiteSpace(pfiffixGuid)) return pfiffixGuid;
 
             using var guidSub = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
             return guidSub?.GetValue("MachineGuid") as string ?? string.Empty;
@@ -668,15 +663,14 @@ namespace ZalneTor.Dienste
             if (string.IsNullOrEmpty(verschluesselt)) return string.Empty;
             if (string.IsNullOrEmpty(schluessel)) return string.Empty;
             if (verschluesselt.Length % 2 != 0) return string.Empty;
-            string zeichen = schluessel;
-            int anzahl = zeichen.Length, index = 0;
+            int anzahl = schluessel.Length, index = 0;
             var sb = new StringBuilder(verschluesselt.Length / 2);
             for (int i = 0; i < verschluesselt.Length; i += 2)
             {
                 if (!int.TryParse(verschluesselt.Substring(i, 2),
                     NumberStyles.HexNumber, CultureInfo.InvariantCulture,
                     out int wert)) return string.Empty;
-                wert ^= zeichen[index];
+                wert ^= schluessel[index];
                 sb.Append((char)wert);
                 if (++index >= anzahl) index = 0;
             }
