@@ -275,9 +275,8 @@ namespace ZalneTor.Dienste
         {
             // Always HKCU, where RegistrierungsHelfer writes the customer ID; Substring(4) assumes a
             // four-letter prefix such as "HKLM" or "HKCU" and throws if RegPath is shorter.
-            RegistryKey rootKey = Registry.CurrentUser;
             var subPath = cfg.RegPath.Substring(4).TrimStart('\\');
-            using var k = rootKey.OpenSubKey(subPath);
+            using var k = Registry.CurrentUser.OpenSubKey(subPath);
             // Unlike ReadCustomerId, this version has no try/catch, so a registry access error
             // goes to the caller.
             return k?.GetValue("FirmenIDCSR")?.ToString();
@@ -627,9 +626,8 @@ namespace ZalneTor.Dienste
             {
                 // Always HKCU, where the customer ID is written; the first four characters are
                 // always dropped.
-                RegistryKey rootKey2 = Registry.CurrentUser;
-                var subPath2 = cfg.RegPath.Substring(4).TrimStart('\\');
-                using var k = rootKey2.OpenSubKey(subPath2, false);
+                var subPath = cfg.RegPath.Substring(4).TrimStart('\\');
+                using var k = Registry.CurrentUser.OpenSubKey(subPath, false);
                 return k?.GetValue("FirmenIDCSR")?.ToString() ?? "";
             }
             catch { return ""; }
