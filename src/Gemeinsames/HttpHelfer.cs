@@ -200,7 +200,7 @@ namespace ZalneTor.Gemeinsames
                     }
                 }
             }
-            catch (Exception exl) { log("[REGISTER] JSON-Parse-Fehler: " + exl.Message); }
+            catch (Exception ex) { log("[REGISTER] JSON-Parse-Fehler: " + ex.Message); }
 
             if (InstallationscodeDialogErlaubt)
             {

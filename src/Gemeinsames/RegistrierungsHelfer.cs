@@ -160,10 +160,8 @@ namespace ZalneTor.Gemeinsames
         /// </summary>
         public static void StelleMachineGuidSicher(Config cfg, Action<string> log)
         {
-            // Both branches give the same path, and the key is always created under CurrentUser.
-            var subpath = cfg.RegPath.StartsWith("HKLM", StringComparison.OrdinalIgnoreCase)
-                ? cfg.RegPath.Substring(4).TrimStart('\\')
-                : cfg.RegPath.Substring(4).TrimStart('\\');
+            // The key is always created under CurrentUser, whatever the hive in RegPath.
+            var subpath = cfg.RegPath.Substring(4).TrimStart('\\');
 
             using var tgtCu = Registry.CurrentUser.CreateSubKey(subpath, true);
             var cur = tgtCu.GetValue("MachineGuid") as string;
