@@ -273,13 +273,9 @@ namespace ZalneTor.Dienste
 
         private static string? ReadCustomerIdFromRegistry(Config cfg)
         {
-            // Always HKCU, where RegistrierungsHelfer writes the customer ID; Substring(4) assumes a
-            // four-letter prefix such as "HKLM" or "HKCU" and throws if RegPath is shorter.
-            var subPath = cfg.RegPath.Substring(4).TrimStart('\\');
-            using var k = Registry.CurrentUser.OpenSubKey(subPath);
             // Unlike ReadCustomerId, this version has no try/catch, so a registry access error
             // goes to the caller.
-            return k?.GetValue("FirmenIDCSR")?.ToString();
+            return RegistrierungsHelfer.LeseKundenId(cfg);
         }
 
         /// <summary>ZalneTor-Version "&lt;Assembly-Version&gt; | &lt;Build-Angabe&gt;".</summary>
@@ -622,14 +618,7 @@ namespace ZalneTor.Dienste
         /// </summary>
         private static string? ReadCustomerId(Config cfg)
         {
-            try
-            {
-                // Always HKCU, where the customer ID is written; the first four characters are
-                // always dropped.
-                var subPath = cfg.RegPath.Substring(4).TrimStart('\\');
-                using var k = Registry.CurrentUser.OpenSubKey(subPath, false);
-                return k?.GetValue("FirmenIDCSR")?.ToString() ?? "";
-            }
+            try { return RegistrierungsHelfer.LeseKundenId(cfg) ?? ""; }
             catch { return ""; }
         }
 
